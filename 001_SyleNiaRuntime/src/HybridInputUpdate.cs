@@ -26,8 +26,10 @@ namespace SyleNia.Runtime
             bool gameplayPrompts = context == CTX_GAMEPLAY || context == CTX_TUTORIAL;
             IsGameplayContextActive = context == CTX_GAMEPLAY;
 
-            bool padCross, padCircle;
-            bool padUsed = ReadPad(currPressed, out padCross, out padCircle);
+            bool padUsed = ReadPad(currPressed);
+            // Taken before the keys add to them, since only the pad's buttons swap.
+            bool padCross = currPressed[IDX_CROSS];
+            bool padCircle = currPressed[IDX_CIRCLE];
 
             bool keyCross, keyCircle;
             bool keysUsed = ReadKeyboardMouse(currPressed, gameplayPrompts, context == CTX_TUTORIAL,
@@ -59,16 +61,14 @@ namespace SyleNia.Runtime
         /// Triangle, whatever is printed on them. The active XInput slot comes first, and the
         /// DirectInput fallback is read only when that slot gives nothing.
         /// </summary>
-        private static bool ReadPad(bool[] curr, out bool cross, out bool circle)
+        private static bool ReadPad(bool[] curr)
         {
             XInputNative.XINPUT_STATE state;
             if (XInputNative.TryGetState(ActivePadIndex, out state))
             {
                 XInputNative.XINPUT_GAMEPAD g = state.Gamepad;
-                cross = (g.wButtons & XInputNative.BUTTON_A) != 0;
-                circle = (g.wButtons & XInputNative.BUTTON_B) != 0;
-                curr[IDX_CROSS] = cross;
-                curr[IDX_CIRCLE] = circle;
+                curr[IDX_CROSS] = (g.wButtons & XInputNative.BUTTON_A) != 0;
+                curr[IDX_CIRCLE] = (g.wButtons & XInputNative.BUTTON_B) != 0;
                 curr[IDX_SQUARE] = (g.wButtons & XInputNative.BUTTON_X) != 0;
                 curr[IDX_TRIANGLE] = (g.wButtons & XInputNative.BUTTON_Y) != 0;
                 curr[IDX_L1] = (g.wButtons & XInputNative.LEFT_SHOULDER) != 0;
@@ -87,7 +87,7 @@ namespace SyleNia.Runtime
                 curr[IDX_UP] = g.sThumbLY > STICK_DEADZONE;
                 curr[IDX_DOWN] = g.sThumbLY < -STICK_DEADZONE;
 
-                if (AnyPressed(curr))
+                if (Array.IndexOf(curr, true) >= 0)
                 {
                     LastDetectedControllerStyle = GamepadDetector.DetectedControllerStyle;
                     return true;
@@ -98,8 +98,6 @@ namespace SyleNia.Runtime
             PromptDeviceStyle dStyle;
             if (GamepadDetector.TryPollDirectInputFallback(out d, out dStyle))
             {
-                cross = d.BottomFace;
-                circle = d.RightFace;
                 curr[IDX_CROSS] = d.BottomFace;
                 curr[IDX_CIRCLE] = d.RightFace;
                 curr[IDX_SQUARE] = d.LeftFace;
@@ -119,8 +117,6 @@ namespace SyleNia.Runtime
                 return true;
             }
 
-            cross = false;
-            circle = false;
             return false;
         }
 
@@ -192,15 +188,6 @@ namespace SyleNia.Runtime
                 && (Input.GetMouseButtonDown(0) || Input.GetMouseButtonDown(1) || Input.GetMouseButtonDown(2));
             return cross || circle || square || triangle || l1 || r1 || l2 || r2 || option
                 || left || right || up || down || clicked || mouseMoved;
-        }
-
-        private static bool AnyPressed(bool[] curr)
-        {
-            for (int i = 0; i < curr.Length; i++)
-            {
-                if (curr[i]) return true;
-            }
-            return false;
         }
     }
 }
