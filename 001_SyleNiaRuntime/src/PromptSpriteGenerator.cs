@@ -50,6 +50,9 @@ namespace SyleNia.Runtime
             uint fdwOutputPrecision, uint fdwClipPrecision, uint fdwQuality,
             uint fdwPitchAndFamily, string lpszFace);
 
+        [DllImport("gdi32.dll")]
+        private static extern bool GdiFlush();
+
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern int DrawTextW(IntPtr hDC, string lpchText, int nCount, ref RECT lpRect, uint uFormat);
 
@@ -506,6 +509,9 @@ namespace SyleNia.Runtime
                 // draws '&' literally, and DT_VCENTER only takes effect together with
                 // DT_SINGLELINE.
                 DrawTextW(memDC, text, -1, ref rc, DT_CENTER | DT_VCENTER | DT_SINGLELINE | DT_NOPREFIX);
+                // GDI may still hold the text in its batch, and the DIB's bits are read directly
+                // below, so the batch is flushed first.
+                GdiFlush();
 
                 byte[] dib = new byte[ssW * ssH * 4];
                 Marshal.Copy(bitsPtr, dib, 0, dib.Length);

@@ -34,9 +34,10 @@ namespace SyleNia
             foreach (string level in Directory.GetFiles(dataDir, "level*"))
             {
                 string levelName = Path.GetFileName(level);
-                // Skips the .resS and .resource side files, which share the level prefix but are
-                // not serialized asset files.
-                if (!levelName.EndsWith(".resS", StringComparison.OrdinalIgnoreCase) && !levelName.EndsWith(".resource", StringComparison.OrdinalIgnoreCase))
+                // Skips the .resS and .resource side files, and a .win64tmp that a failed run left
+                // behind, which share the level prefix but are not serialized asset files.
+                if (!levelName.EndsWith(".resS", StringComparison.OrdinalIgnoreCase) && !levelName.EndsWith(".resource", StringComparison.OrdinalIgnoreCase)
+                    && !levelName.EndsWith(".win64tmp", StringComparison.OrdinalIgnoreCase))
                     files.Add(level);
             }
             foreach (string shared in Directory.GetFiles(dataDir, "sharedassets*.assets")) files.Add(shared);

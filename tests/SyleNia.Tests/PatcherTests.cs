@@ -77,6 +77,18 @@ namespace SyleNia.Tests
         }
 
         [Fact]
+        public void Patcher_PassesOverALevelTempFileThatAFailedRunLeftBehind()
+        {
+            string build = Builds.Lay("leftover-temp");
+            string leftover = Builds.Data(build, "level0.win64tmp");
+            // A run whose write of level0 failed part way leaves this half-written file.
+            File.WriteAllBytes(leftover, new byte[] { 1, 2, 3 });
+
+            Assert.Equal(0, Program.Main(new[] { build, Path.Combine(build, "classdata.tpk") }));
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(leftover));
+        }
+
+        [Fact]
         public void ClassifyShader_FirstMatchingRuleWinsForOverlappingNames()
         {
             // The unpatched blur still has its sub-shader; the diffuse shader never had one.
