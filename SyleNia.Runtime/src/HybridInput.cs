@@ -5,7 +5,7 @@ namespace SyleNia.Runtime
     public static partial class HybridInput
     {
         // Game input indices
-        private const int IDX_SUBMIT = 0;
+        internal const int IDX_SUBMIT = 0;
         private const int IDX_CANCEL = 1;
         private const int IDX_CROSS = 2;
         private const int IDX_CIRCLE = 3;
@@ -15,7 +15,7 @@ namespace SyleNia.Runtime
         private const int IDX_R1 = 7;
         private const int IDX_L2 = 8;
         private const int IDX_R2 = 9;
-        private const int IDX_OPTION = 10;
+        internal const int IDX_OPTION = 10;
         private const int IDX_LEFT = 11;
         private const int IDX_RIGHT = 12;
         private const int IDX_UP = 13;
@@ -188,7 +188,7 @@ namespace SyleNia.Runtime
             for (int i = 0; i < keys.Length; i++)
             {
                 KeyCode k = keys[i];
-                bool isMouseButton = (int)k >= (int)KeyCode.Mouse0 && (int)k <= (int)KeyCode.Mouse4;
+                bool isMouseButton = k >= KeyCode.Mouse0 && k <= KeyCode.Mouse4;
                 if (isMouseButton && !(allowMouseButtons && Application.isFocused)) continue;
                 if (Input.GetKey(k)) return true;
             }

@@ -234,10 +234,10 @@ namespace SyleNia.Runtime
             // This is true for wide slots whose label has three or more characters, which get a
             // bezel across almost the whole slot. One- and two-character labels keep a square key
             // centred in the wide slot.
-            bool singleCharWide = wideSlot2x1 && label.Length >= 3;
+            bool longLabelWide = wideSlot2x1 && label.Length >= 3;
 
             float bezelL, bezelT, bezelR, bezelB, bezelR2;
-            if (wideSlot2x1 && !singleCharWide)
+            if (wideSlot2x1 && !longLabelWide)
             {
                 // The bezel is 176 by 176, centred in the 384-wide buffer since 104 + 280 = 384.
                 bezelL = 104f; bezelT = 8f; bezelR = 280f; bezelB = 184f; bezelR2 = 30f;
@@ -267,13 +267,13 @@ namespace SyleNia.Runtime
             // about a 61 px em on the 128 px icon.
             if (label.Length == 1) fontPx = wideSlot2x1 ? 96 : 122;
             else if (label.Length == 2) fontPx = wideSlot2x1 ? 80 : 96;
-            else if (label.Length == 3) fontPx = singleCharWide ? 74 : 74;
-            else fontPx = singleCharWide ? 64 : 52;
+            else if (label.Length == 3) fontPx = 74;
+            else fontPx = longLabelWide ? 64 : 52;
 
-            // A label of five or more characters with singleCharWide false can only be in a 1x1
+            // A label of five or more characters with longLabelWide false can only be in a 1x1
             // slot. There interiorW is always 240 - 16 - 24 = 200, so such labels, e.g. "SPACE",
             // always get 46.
-            if (!singleCharWide && label.Length >= 5 && interiorW < 210)
+            if (!longLabelWide && label.Length >= 5 && interiorW < 210)
                 fontPx = 46;
 
             CompositeGdiTextSs(ss, ssW, ssH, label, fontPx, FW_EXTRABOLD,
@@ -303,7 +303,7 @@ namespace SyleNia.Runtime
             float bodyY = wideSlot2x1 ? 82f : 104f;
             // A corner radius equal to the half-width gives the body semicircular ends. In the 1x1
             // slot, width 144 with radius 72 leaves hx at 0.
-            float bodyT = bodyX;
+            float bodyRadius = bodyX;
 
             float bLeft = cx - bodyX;
             float bTop = cy - bodyY;
@@ -317,8 +317,8 @@ namespace SyleNia.Runtime
             Color32 cBodyDark = new Color32(34, 39, 48, 252);
             Color32 cAccent = new Color32(255, 138, 24, 255);
 
-            DrawRoundedRectSs(ss, ssW, ssH, bLeft, bTop, bRight, bBottom, bodyT, cBodyLight);
-            DrawRoundedRectSs(ss, ssW, ssH, bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyT - 7f, cBodyDark);
+            DrawRoundedRectSs(ss, ssW, ssH, bLeft, bTop, bRight, bBottom, bodyRadius, cBodyLight);
+            DrawRoundedRectSs(ss, ssW, ssH, bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyRadius - 7f, cBodyDark);
 
             // Highlight active button
             if (mouseBtn == KeyCode.Mouse0)
@@ -326,12 +326,12 @@ namespace SyleNia.Runtime
                 // The clip box is the upper-left quadrant. Passing the inner body outline makes
                 // the accent follow its rounded corner rather than fill the box.
                 HighlightMouseHalfSs(ss, ssW, ssH, bLeft + 10f, bTop + 10f, cx - 4f, bCenterY - 3f,
-                    bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyT - 7f, cAccent);
+                    bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyRadius - 7f, cAccent);
             }
             else if (mouseBtn == KeyCode.Mouse1)
             {
                 HighlightMouseHalfSs(ss, ssW, ssH, cx + 4f, bTop + 10f, bRight - 10f, bCenterY - 3f,
-                    bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyT - 7f, cAccent);
+                    bLeft + 8f, bTop + 8f, bRight - 8f, bBottom - 8f, bodyRadius - 7f, cAccent);
             }
 
             // The dividers are drawn after the highlight so they stay light on top of the accent.
@@ -352,12 +352,11 @@ namespace SyleNia.Runtime
         /// </summary>
         public static string FormatKeyLabel(KeyCode kc)
         {
-            int k = (int)kc;
-            if (k >= (int)KeyCode.Alpha0 && k <= (int)KeyCode.Alpha9)
-                return ((KeyCode)k).ToString().Replace("Alpha", "");
-            if (k >= (int)KeyCode.A && k <= (int)KeyCode.Z)
+            if (kc >= KeyCode.Alpha0 && kc <= KeyCode.Alpha9)
+                return kc.ToString().Replace("Alpha", "");
+            if (kc >= KeyCode.A && kc <= KeyCode.Z)
                 return kc.ToString().ToUpperInvariant();
-            if (k >= (int)KeyCode.F1 && k <= (int)KeyCode.F12)
+            if (kc >= KeyCode.F1 && kc <= KeyCode.F12)
                 return kc.ToString().ToUpperInvariant();
 
             switch (kc)

@@ -268,7 +268,7 @@ namespace SyleNia.Runtime
             if (!values.TryGetValue(keyName, out raw) || string.IsNullOrEmpty(raw)) return fallback;
 
             var parts = raw.Split(new char[] { '|', ',' });
-            var list = new System.Collections.Generic.List<KeyCode>();
+            var list = new List<KeyCode>();
             for (int i = 0; i < parts.Length; i++)
             {
                 var tok = parts[i].Trim();

@@ -91,7 +91,7 @@ namespace SyleNia.Runtime
             yield return CaptureBmpCoroutine("autotest_1_title.bmp");
 
             // 2. Confirm the title screen
-            HybridInput.PulseVirtualInput(0, 4);
+            HybridInput.PulseVirtualInput(HybridInput.IDX_SUBMIT, 4);
             yield return WaitUnscaled(2.2f);
 
             // 3. Capture the menu with Keyboard & Mouse prompts
@@ -117,7 +117,7 @@ namespace SyleNia.Runtime
             HybridInput.ForcedStyleOverride = null;
             PromptManager.RequestImmediateRefresh();
 
-            HybridInput.PulseVirtualInput(0, 4);
+            HybridInput.PulseVirtualInput(HybridInput.IDX_SUBMIT, 4);
             yield return WaitUnscaled(2.5f);
 
             // After the second confirm, an existing save leads to the main menu. Otherwise the
@@ -126,9 +126,9 @@ namespace SyleNia.Runtime
             {
                 // Existing save: the game is at the main menu.
                 yield return WaitUnscaled(2.2f);
-                HybridInput.PulseVirtualInput(0, 4);
+                HybridInput.PulseVirtualInput(HybridInput.IDX_SUBMIT, 4);
                 yield return WaitUnscaled(1.5f);
-                HybridInput.PulseVirtualInput(0, 4);
+                HybridInput.PulseVirtualInput(HybridInput.IDX_SUBMIT, 4);
 
                 yield return WaitForGameplayStage(25f);
             }
@@ -143,7 +143,7 @@ namespace SyleNia.Runtime
                 yield return null;
                 yield return CaptureBmpCoroutine("autotest_3_opening.bmp");
 
-                HybridInput.PulseVirtualInput(10, 6);
+                HybridInput.PulseVirtualInput(HybridInput.IDX_OPTION, 6);
 
                 yield return WaitForGameplayStage(25f);
             }
@@ -158,7 +158,7 @@ namespace SyleNia.Runtime
             yield return CaptureBmpCoroutine("stage1_cutscene_kbm.bmp");
 
             // 6. Pulse input to move on into gameplay
-            HybridInput.PulseVirtualInput(10, 6);
+            HybridInput.PulseVirtualInput(HybridInput.IDX_OPTION, 6);
             yield return WaitUnscaled(3.8f);
 
             // 7. Variant with Keyboard & Mouse, Xbox, Switch, PlayStation styles
@@ -186,7 +186,7 @@ namespace SyleNia.Runtime
             HybridInput.ForcedStyleOverride = PromptDeviceStyle.KeyboardMouse;
             // The override is set before the pulse, so the pause menu opens with Keyboard & Mouse
             // prompts.
-            HybridInput.PulseVirtualInput(10, 4);
+            HybridInput.PulseVirtualInput(HybridInput.IDX_OPTION, 4);
             yield return WaitUnscaled(1.2f);
             PromptManager.RequestImmediateRefresh();
 
@@ -200,7 +200,7 @@ namespace SyleNia.Runtime
 
             // 9. Leave the pause menu and force show the "Tutorial1" panel inside "Panel_Tutorial"
             HybridInput.ForcedStyleOverride = PromptDeviceStyle.KeyboardMouse;
-            HybridInput.PulseVirtualInput(10, 4);
+            HybridInput.PulseVirtualInput(HybridInput.IDX_OPTION, 4);
             yield return WaitUnscaled(0.8f);
 
             Transform tut1Tr = null;
