@@ -62,32 +62,32 @@ namespace SyleNia
             }
 
             // ------------------------------------------------------------------
-            // Step 1: retarget every member reference rooted at UnityEngine.PS4 → runtimeRef.
+            // Retarget every member reference rooted at UnityEngine.PS4 → runtimeRef.
             // ------------------------------------------------------------------
             RedirectPs4TypeReferences(mod, runtimeRef);
 
             // ------------------------------------------------------------------
-            // Step 2: patch Bootstrapper.Awake()
+            // Patch Bootstrapper.Awake()
             // ------------------------------------------------------------------
             PatchBootstrapperAwake(mod, runtimeRef);
 
             // ------------------------------------------------------------------
-            // Step 3: patch Bootstrapper.OnApplicationQuit()
+            // Patch Bootstrapper.OnApplicationQuit()
             // ------------------------------------------------------------------
             PatchBootstrapperQuit(mod, runtimeRef);
 
             // ------------------------------------------------------------------
-            // Step 4: replace InputManager.Update()
+            // Replace InputManager.Update()
             // ------------------------------------------------------------------
             PatchInputManagerUpdate(mod, runtimeRef);
 
             // ------------------------------------------------------------------
-            // Step 5: patch TitleUI.IsPadStart + TitlePanelPS4.OnAssignJoystick
+            // Patch TitleUI.IsPadStart + TitlePanelPS4.OnAssignJoystick
             // ------------------------------------------------------------------
             PatchTitleInput(mod, runtimeRef);
 
             // ------------------------------------------------------------------
-            // Step 6: patch trophy state validation
+            // Patch trophy state validation
             // ------------------------------------------------------------------
             PatchTrophySafety(mod);
 
@@ -100,7 +100,7 @@ namespace SyleNia
             File.Move(tempOut, origPath, overwrite: true);
 
             // ------------------------------------------------------------------
-            // Step 7: MKGlowSystem.dll patch — disable MKGlow bloom post-process.
+            // MKGlowSystem.dll patch — disable MKGlow bloom post-process.
             // OnEnable is forced to disable the MKGlow component right away (no
             // bloom) and OnRenderImage just blits the source to the destination.
             // ------------------------------------------------------------------
@@ -161,7 +161,7 @@ namespace SyleNia
             {
                 // The setter is built by hand on the same type that declares get_enabled. It is an
                 // instance method taking one bool and returning void.
-                var setEnabled = new MethodReference("set_enabled", mod.TypeSystem.Void, ((MethodReference)getEnabled).DeclaringType)
+                var setEnabled = new MethodReference("set_enabled", mod.TypeSystem.Void, getEnabled.DeclaringType)
                 {
                     HasThis = true,
                 };
@@ -184,7 +184,7 @@ namespace SyleNia
                 // Find the 2-argument Graphics.Blit reference already used by the module.
                 var blitRef = mod.GetMemberReferences()
                     .OfType<MethodReference>()
-                    .FirstOrDefault(m => m.Name == "Blit" && ((MemberReference)m.DeclaringType).FullName == "UnityEngine.Graphics" && m.Parameters.Count == 2);
+                    .FirstOrDefault(m => m.Name == "Blit" && m.DeclaringType.FullName == "UnityEngine.Graphics" && m.Parameters.Count == 2);
 
                 if (blitRef != null)
                 {
@@ -207,10 +207,6 @@ namespace SyleNia
             asm.Write(tempOut);
             File.Move(tempOut, origPath, overwrite: true);
         }
-
-        // ------------------------------------------------------------------
-        // Step 1 helpers
-        // ------------------------------------------------------------------
 
         private static int RedirectPs4TypeReferences(ModuleDefinition mod, AssemblyNameReference runtimeRef)
         {
@@ -237,10 +233,6 @@ namespace SyleNia
             }
             return changes;
         }
-
-        // ------------------------------------------------------------------
-        // Step 2 helpers
-        // ------------------------------------------------------------------
 
         private static void PatchBootstrapperAwake(ModuleDefinition mod, AssemblyNameReference runtimeRef)
         {
@@ -273,10 +265,6 @@ namespace SyleNia
             // before any of Awake's own code runs.
             il.InsertBefore(first, il.Create(OpCodes.Call, initRef));
         }
-
-        // ------------------------------------------------------------------
-        // Step 3 helpers
-        // ------------------------------------------------------------------
 
         private static void PatchBootstrapperQuit(ModuleDefinition mod, AssemblyNameReference runtimeRef)
         {
@@ -323,10 +311,6 @@ namespace SyleNia
             }
         }
 
-        // ------------------------------------------------------------------
-        // Step 4 helpers
-        // ------------------------------------------------------------------
-
         private static void PatchInputManagerUpdate(ModuleDefinition mod, AssemblyNameReference runtimeRef)
         {
             var input = mod.GetType("Elen.InputManager")
@@ -355,10 +339,10 @@ namespace SyleNia
             // Unity.Object.op_Inequality(Object, Object) → bool.
             // Resolve from the module's existing references (they come from UnityEngine — forwarded).
             var opInequality = mod.GetMemberReferences().OfType<MethodReference>().First(m =>
-                m.Name == "op_Inequality" && ((MemberReference)m.DeclaringType).FullName == "UnityEngine.Object");
+                m.Name == "op_Inequality" && m.DeclaringType.FullName == "UnityEngine.Object");
             // UnityEngine.GameObject::get_activeSelf
             var getActiveSelf = mod.GetMemberReferences().OfType<MethodReference>().First(m =>
-                m.Name == "get_activeSelf" && ((MemberReference)m.DeclaringType).FullName == "UnityEngine.GameObject");
+                m.Name == "get_activeSelf" && m.DeclaringType.FullName == "UnityEngine.GameObject");
 
             // Rt method
             var rtType = new TypeReference("SyleNia.Runtime", "HybridInput", mod, runtimeRef);
@@ -472,10 +456,6 @@ namespace SyleNia
             il.Append(il.Create(OpCodes.Ret));
         }
 
-        // ------------------------------------------------------------------
-        // Step 5 helpers
-        // ------------------------------------------------------------------
-
         private static void PatchTitleInput(ModuleDefinition mod, AssemblyNameReference runtimeRef)
         {
             // TitleUI.IsPadStart() → SyleNia.Runtime.HybridInput.CheckTitleStartPressed().
@@ -512,7 +492,7 @@ namespace SyleNia
                 var gsSetId = gs.Methods.First(m => m.Name == "set_DualShockPlayerID");
                 // Unity.Object.op_Inequality(Object, Object); resolved the same way as above.
                 var opInequality = mod.GetMemberReferences().OfType<MethodReference>().First(m =>
-                    m.Name == "op_Inequality" && ((MemberReference)m.DeclaringType).FullName == "UnityEngine.Object");
+                    m.Name == "op_Inequality" && m.DeclaringType.FullName == "UnityEngine.Object");
                 var inputWrapper = mod.GetType("Elen.InputWrapper");
                 var getIw = inputWrapper.Methods.First(m => m.Name == "Get" && m.IsStatic);
                 var initIw = inputWrapper.Methods.First(m => m.Name == "Init");
@@ -545,10 +525,6 @@ namespace SyleNia
                 ilP.Append(ilP.Create(OpCodes.Ret));
             }
         }
-
-        // ------------------------------------------------------------------
-        // Step 6: trophy validation patch
-        // ------------------------------------------------------------------
 
         private static void PatchTrophySafety(ModuleDefinition mod)
         {

@@ -390,11 +390,11 @@ public static class D3D11ShaderCompiler
         // Every name must be registered before m_NameIndices is written below. GetNameIdx is also
         // called later while building sub-programs, and a name first seen there would get an index
         // that is missing from m_NameIndices.
-        foreach (var idVar in payload.Variants)
+        foreach (var variant in payload.Variants)
         {
-            foreach (var kw in idVar.Keywords) GetNameIdx(kw);
-            RegisterProgramNames(idVar.Vertex, GetNameIdx);
-            RegisterProgramNames(idVar.Fragment, GetNameIdx);
+            foreach (var kw in variant.Keywords) GetNameIdx(kw);
+            RegisterProgramNames(variant.Vertex, GetNameIdx);
+            RegisterProgramNames(variant.Fragment, GetNameIdx);
         }
 
         // Rebuild m_NameIndices in sorted order for determinism
@@ -926,14 +926,14 @@ public static class D3D11ShaderCompiler
                     uint reg = br.ReadUInt32();
 
                     string semName = ReadNullTermAscii(br, chunkDataStart + nameOff);
-                    var (piMask, chanTarget) = MapVertexInputSemantic(semName, (int)semIdx, (int)reg);
+                    var (chanSource, chanTarget) = MapVertexInputSemantic(semName, (int)semIdx, (int)reg);
                     // Semantics that are not recognized are skipped and set no bit.
-                    if (piMask >= 0)
+                    if (chanSource >= 0)
                     {
                         // One bit per source channel. POSITION, COLOR and TEXCOORD0 give 1|4|8 =
                         // 13.
-                        prog.SourceMap |= (1 << piMask);
-                        prog.Channels.Add((piMask, chanTarget));
+                        prog.SourceMap |= (1 << chanSource);
+                        prog.Channels.Add((chanSource, chanTarget));
                     }
                 }
             }
@@ -1037,16 +1037,16 @@ public static class D3D11ShaderCompiler
         // Counts are the highest slot plus one, not the number of bindings. Texture slots 0 and 3
         // give 4. No bindings gives 0.
         int texCount = prog.TexBindings.Count > 0 ? prog.TexBindings.Max(t => t.Slot) + 1 : 0;
-        int cbCount2 = prog.CbBindings.Count > 0 ? prog.CbBindings.Max(c => c.Slot) + 1 : 0;
-        int sampCountMask = samplerSlots.Count > 0 ? samplerSlots.Values.Max() + 1 : 0;
+        int bufferCount = prog.CbBindings.Count > 0 ? prog.CbBindings.Max(c => c.Slot) + 1 : 0;
+        int samplerCount = samplerSlots.Count > 0 ? samplerSlots.Values.Max() + 1 : 0;
 
         // Six-byte prefix ahead of the DXBC: a 1, then texture, buffer and sampler counts, each
         // truncated to a byte, then two zero bytes.
         var paddedBytecode = new byte[6 + dxbc.Length];
         paddedBytecode[0] = 1;
         paddedBytecode[1] = (byte)texCount;
-        paddedBytecode[2] = (byte)cbCount2;
-        paddedBytecode[3] = (byte)sampCountMask;
+        paddedBytecode[2] = (byte)bufferCount;
+        paddedBytecode[3] = (byte)samplerCount;
         paddedBytecode[4] = 0; paddedBytecode[5] = 0;
         Buffer.BlockCopy(dxbc, 0, paddedBytecode, 6, dxbc.Length);
 
@@ -1054,7 +1054,7 @@ public static class D3D11ShaderCompiler
         return prog;
     }
 
-    private static (int piMask, int chanTarget) MapVertexInputSemantic(string semName, int semIndex, int reg)
+    private static (int chanSource, int chanTarget) MapVertexInputSemantic(string semName, int semIndex, int reg)
     {
         if (semName.Equals("POSITION", StringComparison.OrdinalIgnoreCase)) return (0, 0); // vertex/BITPOS_VERTEX
         if (semName.Equals("NORMAL", StringComparison.OrdinalIgnoreCase)) return (1, 2);   // normal/BITPOS_NORMAL
